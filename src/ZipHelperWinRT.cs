@@ -23,7 +23,7 @@ namespace ZipHelperWinRT
     [global::Windows.Foundation.Metadata.ThreadingAttribute(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
     [global::Windows.Foundation.Metadata.VersionAttribute(16777216u)]
     [global::Windows.Foundation.Metadata.ActivatableAttribute(16777216u)]
-    internal sealed class ZipHelperImpl : global::ZipHelperWinRT.IZipHelperClass
+    public sealed class ZipHelper : global::ZipHelperWinRT.IZipHelperClass
     {
         public static global::Windows.Foundation.IAsyncAction UnZipFileAsync([global::System.Runtime.InteropServices.InAttribute()] global::Windows.Storage.StorageFile zipFile, [global::System.Runtime.InteropServices.InAttribute()] global::Windows.Storage.StorageFolder destinationFolder)
         {
@@ -201,5 +201,11 @@ namespace ZipHelperWinRT
     {
         global::Windows.Foundation.IAsyncAction UnZipFileAsync([global::System.Runtime.InteropServices.InAttribute()] global::Windows.Storage.StorageFile zipFile, [global::System.Runtime.InteropServices.InAttribute()] global::Windows.Storage.StorageFolder destinationFolder);
         global::Windows.Foundation.IAsyncAction ZipDirectoryAsync([global::System.Runtime.InteropServices.InAttribute()] global::Windows.Storage.StorageFile zipFile, [global::System.Runtime.InteropServices.InAttribute()] global::Windows.Storage.StorageFolder sourceFolder);
+    }
+
+    [Windows.Foundation.Metadata.ExclusiveToAttribute(typeof(global::ZipHelperWinRT.ZipHelper))]
+    [Windows.Foundation.Metadata.VersionAttribute(16777216u)]
+    internal interface IZipHelperClass
+    {
     }
 }
