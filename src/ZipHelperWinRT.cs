@@ -73,10 +73,11 @@ namespace ZipHelperWinRT
                     // the end of what was written.
                     memStream.Seek(0, SeekOrigin.Begin);
                     
-                    // The write stream is not truncated here, so an existing larger zipFile keeps
-                    // trailing bytes past the new archive.
+                    // The write stream opens zipFile without truncating it, so it is cut first; no
+                    // bytes of a larger earlier zipFile stay past the new archive.
                     using (var writestream = await zipFile.OpenStreamForWriteAsync())
                     {
+                        writestream.SetLength(0);
                         await memStream.CopyToAsync(writestream);
                     }
                 }

@@ -19,13 +19,17 @@ namespace ZipHelperWinRT.Tests
         }
 
         [Fact]
-        public async Task ZipDirectoryPacksTheSubfoldersFiles()
+        public async Task ZipDirectoryPacksTheSubfoldersFilesOverALargerArchive()
         {
             Write("src/a/one.txt", "one");
             Write("src/b/two.txt", "two");
             Write("src/top.txt", "top");
             string zipPath = Path.Combine(root, "out.zip");
-            File.WriteAllBytes(zipPath, new byte[0]);
+            using (ZipArchive old = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+            using (Stream stream = old.CreateEntry("old/x.bin", CompressionLevel.NoCompression).Open())
+            {
+                stream.Write(new byte[4096]);
+            }
 
             await ZipHelper.ZipDirectoryAsync(await StorageFile.GetFileFromPathAsync(zipPath), await StorageFolder.GetFolderFromPathAsync(Path.Combine(root, "src")));
 
