@@ -208,8 +208,11 @@ namespace Windows.Storage
             {
                 Directory.Delete(path, true);
             }
+            else if (File.Exists(path))
+            {
+                File.Delete(path);
+            }
 
-            File.Delete(path);
             return path;
         }
     }

@@ -43,12 +43,12 @@ namespace ZipHelperWinRT.Tests
         [Fact]
         public async Task UnZipFileWritesFilesAndFoldersOverExistingFiles()
         {
-            string zipPath = MakeArchive("top.txt", "a/b/c.txt", "d/");
+            string zipPath = MakeArchive("top.txt", "a/b/c.txt", "d/", "e/f/g.txt");
             Write("dest/a/b/c.txt", "an older and longer text");
 
             await UnZipAsync(zipPath);
 
-            Assert.Equal(new[] { "a", "a/b", "a/b/c.txt", "d", "top.txt" }, Tree("dest"));
+            Assert.Equal(new[] { "a", "a/b", "a/b/c.txt", "d", "e", "e/f", "e/f/g.txt", "top.txt" }, Tree("dest"));
             Assert.Equal("new top.txt", File.ReadAllText(Path.Combine(root, "dest/top.txt")));
             Assert.Equal("new a/b/c.txt", File.ReadAllText(Path.Combine(root, "dest/a/b/c.txt")));
         }
