@@ -1,4 +1,4 @@
-// The library's example: "zip ARCHIVE FOLDER" packs the files of FOLDER's subfolders into
+// The library's example: "zip ARCHIVE FOLDER" packs the files of FOLDER and its subfolders into
 // ARCHIVE; "unzip ARCHIVE FOLDER" extracts ARCHIVE into FOLDER.
 using System;
 using System.IO;

@@ -49,10 +49,13 @@ namespace ZipHelperWinRT
                 {
                     zipStream.SetLevel(8);
 
-                    // Only files one level down are packed; files directly in sourceFolder and
-                    // deeper subfolders are skipped.
-                    foreach (StorageFolder folder in await sourceFolder.GetFoldersAsync())
+                    // The list grows with each folder's subfolders as it is walked, so the files
+                    // of sourceFolder and of its subfolders at every depth are packed.
+                    var folders = new List<StorageFolder> { sourceFolder };
+                    for (int i = 0; i < folders.Count; i++)
                     {
+                        StorageFolder folder = folders[i];
+                        folders.AddRange(await folder.GetFoldersAsync());
                         foreach (StorageFile file in await folder.GetFilesAsync())
                         {
                             var newEntry = new ZipEntry(file.Path.Substring(sourcePos));

@@ -19,10 +19,11 @@ namespace ZipHelperWinRT.Tests
         }
 
         [Fact]
-        public async Task ZipDirectoryPacksTheSubfoldersFilesOverALargerArchive()
+        public async Task ZipDirectoryPacksTheFolderAtEveryDepthOverALargerArchive()
         {
             Write("src/a/one.txt", "one");
             Write("src/b/two.txt", "two");
+            Write("src/b/c/three.txt", "three");
             Write("src/top.txt", "top");
             string zipPath = Path.Combine(root, "out.zip");
             using (ZipArchive old = ZipFile.Open(zipPath, ZipArchiveMode.Create))
@@ -35,7 +36,7 @@ namespace ZipHelperWinRT.Tests
 
             using (ZipArchive archive = ZipFile.OpenRead(zipPath))
             {
-                var expected = new Dictionary<string, string> { ["a/one.txt"] = "one", ["b/two.txt"] = "two" };
+                var expected = new Dictionary<string, string> { ["top.txt"] = "top", ["a/one.txt"] = "one", ["b/two.txt"] = "two", ["b/c/three.txt"] = "three" };
                 Assert.Equal(expected, archive.Entries.ToDictionary(e => e.FullName, e => new StreamReader(e.Open()).ReadToEnd()));
             }
         }
